@@ -1,0 +1,3 @@
+namespace NetReporter.Client.Internal;
+
+internal sealed record ServerFailure(Exception Exception, Guid? RenderJobId);
