@@ -17,9 +17,9 @@ public sealed class ReportServerException : InvalidOperationException
     public const string InvalidDataCode = "RENDER_INVALID_DATA";
 
     public ReportServerException(string code, string message, HttpStatusCode? statusCode = null,
-        IReadOnlyList<Diagnostic>? diagnostics = null, Guid? renderJobId = null, Exception? inner = null,
+        IReadOnlyList<Diagnostic>? diagnostics = null, Guid? renderJobId = null, Exception? innerException = null,
         TimeSpan? retryAfter = null)
-        : base(message, inner)
+        : base(message, innerException)
     {
         Code = code;
         StatusCode = statusCode;

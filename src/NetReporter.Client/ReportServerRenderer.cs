@@ -208,7 +208,7 @@ public sealed class ReportServerRenderer : IReportRenderer
             var data = await ReadTextAsync(dataStream, cancellationToken).ConfigureAwait(false);
 
             var request = new AdHocRenderRequest(
-                Template: template,
+                TemplateJson: template,
                 Data: ParseData(data),
                 FileName: null,
                 Options: ToWireOptions(options, format));
