@@ -96,11 +96,11 @@ public sealed class ReportServerTemplateTools : ITemplateTools
 
     private static BindingDiagnostic ToBindingDiagnostic(RenderBindingDiagnosticResponse item) => new(Enum.TryParse<BindingDiagSeverity>(item.Severity, true, out var value) ? value : BindingDiagSeverity.Warning, item.Message, item.JsonPath) { Code = item.Code };
 
-    private static DataField ToField(DataFieldResponse item) => new(item.Name, item.Path, ParseEnum<DataFieldKind>(item.Kind, nameof(item.Kind))) { KindSource = ParseEnum<DataFieldKindSource>(item.KindSource, nameof(item.KindSource)), Hint = ParseEnum<DataFieldHint>(item.Hint, nameof(item.Hint)), Format = item.Format, Properties = item.Properties.Select(ToField).ToList(), Items = item.Items is null ? null : ToField(item.Items), UsedAt = item.UsedAt, ExampleValues = item.ExampleValues };
+    private static DataField ToField(DataFieldResponse item) => new(item.Name, item.Path, ParseEnum<DataFieldKind>(item.Kind, nameof(item.Kind))) { KindSource = ParseEnum<DataFieldKindSource>(item.KindSource, nameof(item.KindSource)), Hint = item.Hint is null ? null : ParseEnum<DataFieldHint>(item.Hint, nameof(item.Hint)), Format = item.Format, Properties = item.Properties.Select(ToField).ToList(), Items = item.Items is null ? null : ToField(item.Items), UsedAt = item.UsedAt, ExampleValues = item.ExampleValues };
 
     private static T ParseEnum<T>(string value, string name) where T : struct, Enum
     {
-        if (!Enum.TryParse<T>(value, ignoreCase: false, out var parsed) || !Enum.IsDefined(parsed))
+        if (!Enum.TryParse<T>(value, ignoreCase: true, out var parsed) || !Enum.IsDefined(parsed))
             throw new ReportServerException("REPORTSERVER_UNEXPECTED_RESPONSE", $"ReportServer vrátil neznámou hodnotu {name} '{value}'; aktualizujte balíček NETReporter.Client.");
         return parsed;
     }
