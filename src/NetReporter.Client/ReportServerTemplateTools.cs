@@ -92,7 +92,7 @@ public sealed class ReportServerTemplateTools : ITemplateTools
         };
     }
 
-    private static Diagnostic ToDiagnostic(TemplateValidationDiagnosticResponse item) => new(ReportServerHttp.ParseSeverity(item.Severity), item.Message, item.JsonPath, item.NodeId, item.Code);
+    internal static Diagnostic ToDiagnostic(TemplateValidationDiagnosticResponse item) => new(ReportServerHttp.ParseSeverity(item.Severity), item.Message, item.JsonPath, item.NodeId, item.Code);
 
     private static BindingDiagnostic ToBindingDiagnostic(RenderBindingDiagnosticResponse item) => new(Enum.TryParse<BindingDiagSeverity>(item.Severity, true, out var value) ? value : BindingDiagSeverity.Warning, item.Message, item.JsonPath) { Code = item.Code };
 

@@ -57,9 +57,9 @@ public static class ReportServerApp
             : null;
     }
 
-    /// <summary>The binding diagnostics kept (the first <paramref name="max"/>) and the count of Errors among all.</summary>
-    internal static (List<RenderBindingDiagnosticResponse> Kept, int Errors) Keep(List<RenderBindingDiagnosticResponse> diagnostics, int max)
-        => (diagnostics.Take(max).ToList(), diagnostics.Count(diagnostic => diagnostic.Severity == "Error"));
+    /// <summary>The binding diagnostics kept (the first <paramref name="max"/>), the count left out, and the count of Errors among all.</summary>
+    internal static (List<RenderBindingDiagnosticResponse> Kept, int Omitted, int Errors) Keep(List<RenderBindingDiagnosticResponse> diagnostics, int max)
+        => (diagnostics.Take(max).ToList(), Math.Max(diagnostics.Count - max, 0), diagnostics.Count(diagnostic => diagnostic.Severity == "Error"));
 
     private static IResult Render(AdHocRenderRequest request, HttpContext context,
         ConcurrentDictionary<Guid, RenderJobDetailResponse> jobs, bool pages)
@@ -73,10 +73,10 @@ public static class ReportServerApp
         var diagnostics = new List<RenderBindingDiagnosticResponse>();
         var texts = template.Pages.Select(page => Template.Fill(page, request.Data, severity, diagnostics)).ToList();
         var jobId = Guid.NewGuid();
-        var (kept, errors) = Keep(diagnostics, options.MaxBindingDiagnostics ?? 100);
+        var (kept, omitted, errors) = Keep(diagnostics, options.MaxBindingDiagnostics ?? 100);
         var maxPages = options.MaxPages ?? 500;
         var failed = errors > 0 || texts.Count > maxPages;
-        jobs[jobId] = new RenderJobDetailResponse(jobId, failed ? "Failed" : "Completed", kept, diagnostics.Count - kept.Count);
+        jobs[jobId] = new RenderJobDetailResponse(jobId, failed ? "Failed" : "Completed", kept, omitted);
         context.Response.Headers["X-Render-Job-Id"] = jobId.ToString();
         if (errors > 0)
             return Error(StatusCodes.Status422UnprocessableEntity, "RENDER_VALIDATION_FAILED", $"{errors} binding errors.", renderJobId: jobId);
@@ -96,6 +96,6 @@ public static class ReportServerApp
         var rendered = texts.Select(text => isSvg
             ? $"<svg xmlns=\"http://www.w3.org/2000/svg\"><text x=\"10\" y=\"20\">{SecurityElement.Escape(text)}</text></svg>"
             : Convert.ToBase64String(Encoding.UTF8.GetBytes(text))).ToList();
-        return Results.Json(new RenderPagesResponse(jobId, format, contentType, !isSvg, rendered, kept, diagnostics.Count - kept.Count));
+        return Results.Json(new RenderPagesResponse(jobId, format, contentType, !isSvg, rendered, kept, omitted));
     }
 }

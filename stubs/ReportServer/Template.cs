@@ -10,7 +10,9 @@ internal sealed record Binding(string Path, string? Kind)
 {
     public static readonly string[] Kinds = ["string", "number", "boolean", "date"];
 
-    public string[] Segments => Path.Split('.');
+    /// <summary>The path's segments; a segment written <c>items[]</c> is the array <c>items</c>.</summary>
+    public (string Name, bool IsArray)[] Segments => Path.Split('.')
+        .Select(segment => segment.EndsWith("[]", StringComparison.Ordinal) ? (segment[..^2], true) : (segment, false)).ToArray();
 
     public bool IsValid => Path.Length > 0 && (Kind is null || Kinds.Contains(Kind));
 
@@ -110,7 +112,7 @@ internal sealed partial class Template
             return string.Join(", ", values);
         });
 
-    private static void Resolve(JsonElement node, string[] segments, int index, string pointer, List<string> values, List<string> missing)
+    private static void Resolve(JsonElement node, (string Name, bool IsArray)[] segments, int index, string pointer, List<string> values, List<string> missing)
     {
         if (index == segments.Length)
         {
@@ -118,13 +120,12 @@ internal sealed partial class Template
             return;
         }
 
-        var isArray = segments[index].EndsWith("[]", StringComparison.Ordinal);
-        var name = isArray ? segments[index][..^2] : segments[index];
+        var (name, isArray) = segments[index];
         pointer += "/" + Escape(name);
         if (node.ValueKind != JsonValueKind.Object || !node.TryGetProperty(name, out var value)
             || value.ValueKind == JsonValueKind.Null || isArray && value.ValueKind != JsonValueKind.Array)
         {
-            missing.Add(pointer + string.Concat(segments[(index + 1)..].Select(segment => "/" + Escape(segment.TrimEnd('[', ']')))));
+            missing.Add(pointer + string.Concat(segments[(index + 1)..].Select(segment => "/" + Escape(segment.Name))));
             return;
         }
 

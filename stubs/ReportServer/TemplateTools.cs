@@ -29,9 +29,9 @@ internal static class TemplateToolsEndpoints
                 return refusal;
             var diagnostics = new List<RenderBindingDiagnosticResponse>();
             var length = template.Pages.Sum(page => (long)Template.Fill(page, request.Data, severity, diagnostics).Length);
-            var (kept, errors) = ReportServerApp.Keep(diagnostics, MaxBindingDiagnostics);
+            var (kept, omitted, errors) = ReportServerApp.Keep(diagnostics, MaxBindingDiagnostics);
             return Results.Json(new TemplateDataValidationResponse(errors == 0, errors == 0 ? length : null,
-                errors == 0 ? null : $"{errors} binding errors", kept, diagnostics.Count - kept.Count));
+                errors == 0 ? null : $"{errors} binding errors", kept, omitted));
         });
 
         tools.MapPost("data-contract", (TemplateToolsRequest request) =>
@@ -68,11 +68,11 @@ internal static class TemplateToolsEndpoints
             XNamespace isdoc = "http://isdoc.cz/namespace/2013";
             var invoice = new XElement(isdoc + "Invoice", new XAttribute("xmlns", isdoc.NamespaceName), new XAttribute("version", "6.0.2"),
                 template.Isdoc.Select(item => new XElement(isdoc + item.Key, Template.Fill(item.Text, request.Data, severity, diagnostics))));
-            var (kept, errors) = ReportServerApp.Keep(diagnostics, MaxBindingDiagnostics);
+            var (kept, omitted, errors) = ReportServerApp.Keep(diagnostics, MaxBindingDiagnostics);
             return Results.Json(errors > 0
-                ? new IsdocComposeResponse(false, null, null, $"{errors} binding errors", template.Diagnostics, kept, diagnostics.Count - kept.Count)
+                ? new IsdocComposeResponse(false, null, null, $"{errors} binding errors", template.Diagnostics, kept, omitted)
                 : new IsdocComposeResponse(true, (template.Name ?? "invoice") + ".isdoc", Convert.ToBase64String(Encoding.UTF8.GetBytes(invoice.ToString())),
-                    null, template.Diagnostics, kept, diagnostics.Count - kept.Count));
+                    null, template.Diagnostics, kept, omitted));
         });
     }
 
@@ -126,8 +126,7 @@ internal sealed class Field(string name, string path, string kind = "string")
                 var segments = binding.Segments;
                 for (var index = 0; index < segments.Length; index++)
                 {
-                    var isArray = segments[index].EndsWith("[]", StringComparison.Ordinal);
-                    var name = isArray ? segments[index][..^2] : segments[index];
+                    var (name, isArray) = segments[index];
                     var child = field.Properties.Find(property => property.Name == name);
                     if (child is null)
                         field.Properties.Add(child = new Field(name, field.Path + "/" + Template.Escape(name)));

@@ -81,7 +81,7 @@ internal sealed class ReportServerHttp(HttpClient httpClient, ILogger logger)
         Exception exception = code == "RENDER_PAGE_LIMIT_EXCEEDED"
             ? new RenderPageLimitExceededException(message)
             : new ReportServerException(code, message, status,
-                body?.Diagnostics?.Select(d => new Diagnostic(ParseSeverity(d.Severity), d.Message, d.JsonPath, d.NodeId, d.Code)).ToList(),
+                body?.Diagnostics?.Select(ReportServerTemplateTools.ToDiagnostic).ToList(),
                 jobId, retryAfter: RetryAfter(response));
         return new ServerFailure(exception, jobId);
     }
