@@ -308,7 +308,15 @@ public sealed class ReportServerRenderer : IReportRenderer
         }
 
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
-        return await FetchDiagnosticsAsync(id, timeout.Token).ConfigureAwait(false);
+        try
+        {
+            return await FetchDiagnosticsAsync(id, timeout.Token).ConfigureAwait(false);
+        }
+        catch (OperationCanceledException) when (timeout.IsCancellationRequested)
+        {
+            // Vypršel limit dočtení diagnostik: původní chyba renderu má přednost.
+            return ([], 0);
+        }
     }
 
     private async Task<(IReadOnlyList<BindingDiagnostic> Diagnostics, int Omitted)> FetchDiagnosticsAsync(

@@ -70,4 +70,31 @@ public class RenderOptionsAndFailureTests
         var unexpected = await Assert.ThrowsAsync<ReportServerException>(() => notJson.RenderSvgPagesAsync(Text("{}"), Text("{}")));
         Assert.Equal("REPORTSERVER_UNEXPECTED_RESPONSE", unexpected.Code);
     }
+
+    [Fact]
+    public async Task FailedRenderKeepsItsErrorWhenItsDiagnosticsDoNotCome()
+    {
+        var observer = new RecordingObserver();
+        var renderer = new ReportServerRenderer(
+            NetReporterClient.CreateHttpClient(Options(new Uri("http://localhost/api")), new SilentDetailHandler()), observer);
+
+        await Assert.ThrowsAsync<RenderPageLimitExceededException>(() => renderer.RenderAsync(Text("{}"), Text("{}")));
+
+        Assert.Equal(("Render", "NRP-PIPE-RENDER-PAGE-LIMIT"), (observer.Error!.Stage, observer.Error.Code));
+        Assert.Empty(observer.Error.BindingDiagnostics);
+    }
+
+    /// <summary>Fails the render with a job id and never answers the job's detail.</summary>
+    private sealed class SilentDetailHandler : HttpMessageHandler
+    {
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        {
+            if (request.Method == HttpMethod.Get)
+                await Task.Delay(Timeout.Infinite, cancellationToken);
+            return new HttpResponseMessage(HttpStatusCode.UnprocessableEntity)
+            {
+                Content = new StringContent($$"""{"code":"RENDER_PAGE_LIMIT_EXCEEDED","message":"Too many pages.","renderJobId":"{{Guid.NewGuid()}}"}""", Encoding.UTF8, "application/json"),
+            };
+        }
+    }
 }
