@@ -3,13 +3,12 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Microsoft.Extensions.Logging;
-// @trace FR-C-003, FR-C-006, FR-C-010, NFR-A-049
 namespace NetReporter.Client.Wire
 {
     /// <summary>
-    /// Render options shipped as <c>options</c> alongside the <c>template</c> in
-    /// <c>POST /v1/reports/jobs</c>. Every nullable here left null lets the server
-    /// fall through to its option defaults.
+    /// Render options shipped as <c>options</c> alongside the <c>templateJson</c> in
+    /// <c>POST render/ad-hoc</c> and <c>POST render/ad-hoc/pages</c>. Every nullable here left null
+    /// lets the server fall through to its option defaults.
     /// </summary>
     internal sealed record RenderOptionsRequest
     {
@@ -30,7 +29,7 @@ namespace NetReporter.Client.Wire
     }
     /// <summary>
     /// File to embed in rendered documents. Carries its own <see cref="Relationship"/>.
-    /// Empty <paramref name="Relationship"/> or unknown values selects "Unspecified" (21.124f).
+    /// Empty <paramref name="Relationship"/> or unknown values selects "Unspecified".
     /// </summary>
     internal sealed record PdfAttachmentRequest(
         string FileName,
@@ -57,8 +56,8 @@ namespace NetReporter.Client.Wire
         public override string ToString() => "PdfEncryptionRequest { UserPassword = ***, OwnerPassword = *** }";
     }
     /// <summary>
-    /// The inline <c>pages</c> answer of <c>POST /v1/reports/jobs</c>: the rendered
-    /// output per page, with any binding diagnostics as a structured sibling (21.109).
+    /// The answer of <c>POST render/ad-hoc/pages</c>: the rendered
+    /// output per page, with any binding diagnostics as a structured sibling.
     /// </summary>
     internal sealed record RenderPagesResponse(
         Guid JobId,
@@ -70,9 +69,6 @@ namespace NetReporter.Client.Wire
         int BindingDiagnosticsOmitted = 0);
     /// <summary>
     /// Machine-readable binding diagnostic from the inline render result.
-    /// <para>
-    /// @trace FR-C-006
-    /// </para>
     /// </summary>
     internal sealed record RenderBindingDiagnosticResponse(
         string Severity,
