@@ -25,10 +25,9 @@ public static class NetReporterClient
             PooledConnectionLifetime = TimeSpan.FromMinutes(2),
         };
 
-        HttpClient client;
         try
         {
-            client = new HttpClient(handler, disposeHandler);
+            var client = new HttpClient(handler, disposeHandler);
             Configure(client, options);
             return client;
         }

@@ -383,10 +383,10 @@ public sealed class ReportServerRenderer : IReportRenderer
     {
         ArgumentException => "Parse",
         ReportServerException { Code: "TEMPLATE_VALIDATION_FAILED" or "RENDER_VALIDATION_FAILED" }
-            or ReportServerException { Code: "RENDER_INVALID_DATA" } => "Parse",
-        ReportServerException { Code: "REPORTSERVER_UNAVAILABLE" or "RENDER_PAYLOAD_TOO_LARGE" }
-            or ReportServerException { Code: "RATE_LIMIT_EXCEEDED" or "REPORTSERVER_TIMEOUT" }
-            or ReportServerException { Code: "REPORTSERVER_UNEXPECTED_RESPONSE" }
+            or ReportServerException { Code: ReportServerException.InvalidDataCode } => "Parse",
+        ReportServerException { Code: ReportServerException.UnavailableCode or "RENDER_PAYLOAD_TOO_LARGE" }
+            or ReportServerException { Code: "RATE_LIMIT_EXCEEDED" or ReportServerException.TimeoutCode }
+            or ReportServerException { Code: ReportServerException.UnexpectedResponseCode }
             or ReportServerException { Code: "AUTH_UNAUTHORIZED" or "AUTH_FORBIDDEN" } => "Init",
         _ => "Render",
     };
@@ -493,7 +493,7 @@ public sealed class ReportServerRenderer : IReportRenderer
         catch (System.Text.Json.JsonException ex)
         {
             // Chybný JSON dat se hlásí kódem RENDER_INVALID_DATA, tedy jako chyba fáze Parse.
-            throw new ReportServerException("RENDER_INVALID_DATA", $"Vstupní data nejsou platný JSON: {ex.Message}", innerException: ex);
+            throw new ReportServerException(ReportServerException.InvalidDataCode, $"Vstupní data nejsou platný JSON: {ex.Message}", innerException: ex);
         }
     }
 

@@ -101,7 +101,7 @@ public sealed class ReportServerTemplateTools : ITemplateTools
     private static T ParseEnum<T>(string value, string name) where T : struct, Enum
     {
         if (!Enum.TryParse<T>(value, ignoreCase: true, out var parsed) || !Enum.IsDefined(parsed))
-            throw new ReportServerException("REPORTSERVER_UNEXPECTED_RESPONSE", $"ReportServer vrátil neznámou hodnotu {name} '{value}'; aktualizujte balíček NETReporter.Client.");
+            throw new ReportServerException(ReportServerException.UnexpectedResponseCode, $"ReportServer vrátil neznámou hodnotu {name} '{value}'; aktualizujte balíček NETReporter.Client.");
         return parsed;
     }
 
@@ -116,6 +116,6 @@ public sealed class ReportServerTemplateTools : ITemplateTools
     private static JsonElement ParseData(string dataJson)
     {
         try { using var document = JsonDocument.Parse(string.IsNullOrWhiteSpace(dataJson) ? "{}" : dataJson); return document.RootElement.Clone(); }
-        catch (JsonException ex) { throw new ReportServerException("RENDER_INVALID_DATA", "Vstupní data nejsou platný JSON: " + ex.Message, innerException: ex); }
+        catch (JsonException ex) { throw new ReportServerException(ReportServerException.InvalidDataCode, "Vstupní data nejsou platný JSON: " + ex.Message, innerException: ex); }
     }
 }
